@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using cliext;
 using Reporting.SafeHandles;
 
 
@@ -19,6 +18,15 @@ namespace netreports{
 		private readonly AutoHandle m_report;
 		private string m_initstring;
 		private string m_reportName;
+
+		/// <summary>
+		/// Opens the reports list. A file that does not exist throws.
+		/// </summary>
+		public NetReport (string reportsListFile)
+		{
+			m_reportsList = new xmlreport_wrapper.ReportsList(reportsListFile);
+			m_report = new AutoHandle();
+		}
 
 		public void SetDefaultInitstring ()
 		{
@@ -226,6 +234,9 @@ namespace netreports{
 
 		public void ResetState ()
 		{
+			m_initstring = null;
+			m_reportName = null;
+			m_report.reset(null);
 		}
 
 		protected virtual void Dispose (bool b)
@@ -352,6 +363,42 @@ namespace Reporting.SafeHandles
 				{
 					handle.Dispose();
 				}
+			}
+		}
+
+		public void Dispose ()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+
+	internal class FieldInfoArray : IDisposable
+	{
+		private TALVETEC.netreports.NetReport.FieldInfo[] m_handle;
+
+		public FieldInfoArray (int count)
+		{
+			this.m_handle = new TALVETEC.netreports.NetReport.FieldInfo[count];
+		}
+
+		public TALVETEC.netreports.NetReport.FieldInfo this[int index]
+		{
+			get
+			{
+				return this.m_handle[index];
+			}
+			set
+			{
+				this.m_handle[index] = value;
+			}
+		}
+
+		protected virtual void Dispose (bool b)
+		{
+			if (b)
+			{
+				this.m_handle = null;
 			}
 		}
 

@@ -122,7 +122,7 @@ namespace TALVETEC.ExcelReport
         public SheetData GetSheetData()
         {
             Sheet theSheet = m_workbook.WorkbookPart.Workbook.Descendants<Sheet>().First();
-            m_sheetId = (int)theSheet.SheetId;
+            m_sheetId = (int)(uint)theSheet.SheetId;
             DocumentFormat.OpenXml.Packaging.WorksheetPart wsPart
                 = (DocumentFormat.OpenXml.Packaging.WorksheetPart)m_workbook.WorkbookPart.GetPartById(theSheet.Id);
 
