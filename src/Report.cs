@@ -93,9 +93,8 @@ namespace xmlreport_wrapper
 		
 		public void GetFieldsList (ref FieldsList b)
 		{
-			// Every child node counts as a field, including comments and text, since ChildNodes is
-			// not filtered.
-			b = new FieldsList(m_pINode.ChildNodes, "label");
+			// Only element children are fields: comments and text are skipped.
+			b = new FieldsList(m_pINode.SelectNodes("*"), "label");
 		}
 		
 		private XmlNode m_pINode;

@@ -33,10 +33,9 @@ namespace TALVETEC.ExcelReport
                         break;
                 }
             }
-            // With no extension, or a dot only in first position, the counter goes in just before
-            // the last character.
+            // With no extension, or a dot only in first position, the counter goes at the end.
             if (searchIndexPoint <= 0 || outFilenameCur[searchIndexPoint] == '\\' || outFilenameCur[searchIndexPoint] == '/')
-                searchIndexPoint = outFilenameCur.Length - 1;
+                searchIndexPoint = outFilenameCur.Length;
             
             int i = 1;
             if (System.IO.File.Exists(outFilenameCur))
@@ -95,8 +94,10 @@ namespace TALVETEC.ExcelReport
 
         public void Save()
         {
-            // Saves only the worksheet part set by GetSheetData().
-            m_worksheetPart.Worksheet.Save();
+            // Saves only the worksheet part set by GetSheetData(). When no query returned a row
+            // there is none, and the copy keeps the template's sheet as it is.
+            if (m_worksheetPart != null)
+                m_worksheetPart.Worksheet.Save();
         }
 
         public DocumentFormat.OpenXml.Packaging.WorkbookPart GetWorkbookPart()
@@ -279,13 +280,17 @@ namespace TALVETEC.ExcelReport
                         CalculationChain calcChain = calcPart.CalculationChain;
                         if (calcChain != null)
                         {
+                            int sheetId = 0;
                             foreach (CalculationCell calcCell in calcChain.Elements<CalculationCell>())
                             {
+                                // An entry without i belongs to the sheet of the entry before it.
+                                if (calcCell.SheetId != null)
+                                    sheetId = calcCell.SheetId.Value;
                                 // Only entries whose SheetId matches m_sheetId are changed.
                                 // m_sheetId is set by GetSheetData(), so that overload must run
                                 // first.
                                 if (calcCell.CellReference.Value == refCell.CellReference.Value
-                                    && calcCell.SheetId.Value == m_sheetId)
+                                    && sheetId == m_sheetId)
                                 {
                                     calcCell.CellReference.Value = copyCell.CellReference.Value;
                                 }
@@ -329,10 +334,14 @@ namespace TALVETEC.ExcelReport
                         CalculationChain calcChain = calcPart.CalculationChain;
                         if (calcChain != null)
                         {
+                            int sheetId = 0;
                             foreach (CalculationCell calcCell in calcChain.Elements<CalculationCell>())
                             {
+                                // An entry without i belongs to the sheet of the entry before it.
+                                if (calcCell.SheetId != null)
+                                    sheetId = calcCell.SheetId.Value;
                                 if (calcCell.CellReference.Value == refCell.CellReference.Value
-                                    && calcCell.SheetId.Value == m_sheetId)
+                                    && sheetId == m_sheetId)
                                 {
                                     calcCell.CellReference.Value = copyCell.CellReference.Value;
                                 }
@@ -357,10 +366,14 @@ namespace TALVETEC.ExcelReport
                 CalculationChain calcChain = calcPart.CalculationChain;
                 if (calcChain != null)
                 {
+                    int sheetId = 0;
                     foreach (CalculationCell calcCell in calcChain.Elements<CalculationCell>())
                     {
+                        // An entry without i belongs to the sheet of the entry before it.
+                        if (calcCell.SheetId != null)
+                            sheetId = calcCell.SheetId.Value;
                         CellReference refCell = new CellReference(calcCell.CellReference.Value);
-                        Cell cell = GetExistCell(refCell.GetColl(), refCell.GetRow(), GetSheetData((int)calcCell.SheetId.Value));
+                        Cell cell = GetExistCell(refCell.GetColl(), refCell.GetRow(), GetSheetData(sheetId));
                         if (cell != null && cell.CellFormula != null && cell.CellFormula.Text == label)
                         {
                             // Example: a total cell at C10 with firstRow 5 gets the range C5:C9.

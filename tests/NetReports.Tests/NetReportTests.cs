@@ -207,6 +207,38 @@ namespace NetReports.Tests
         }
 
         [Fact]
+        public void GenerateWhenNoQueryReturnsRowsSavesTheCopyWithItsMarkers()
+        {
+            using (NetReport report = Open(OrdersTable.Replace("FROM orders", "FROM orders WHERE qty > 100")))
+            {
+                Assert.Equal("#name(INSERT)", ReadCells(Generate(report))["A2"].CellValue.Text);
+            }
+        }
+
+        [Fact]
+        public void GenerateTakesAChainEntryWithoutSheetIdForTheSheetBeforeIt()
+        {
+            // A spreadsheet program writes i only where the sheet changes.
+            string template = CopyTemplate("chain.xlsx", workbook => workbook.CalculationChainPart.CalculationChain.Elements<CalculationCell>().Last().SheetId = null);
+            using (NetReport report = Open(OrdersTable, template))
+            {
+                Dictionary<string, Cell> cells = ReadCells(Generate(report));
+
+                Assert.Equal("SUM(B2:B4)", cells["B5"].CellFormula.Text);
+                Assert.Equal("SUM(C2:C4)", cells["C5"].CellFormula.Text);
+            }
+        }
+
+        [Fact]
+        public void GenerateSkipsACommentAmongTheFields()
+        {
+            using (NetReport report = Open(OrdersTable.Replace("<field label=\"qty\"/>", "<!-- quantity --><field label=\"qty\"/>")))
+            {
+                Assert.Equal(new[] { "Pears", "4" }, Texts(ReadCells(Generate(report)), "A3", "B3"));
+            }
+        }
+
+        [Fact]
         public void SetDefaultInitstringTakesTheListsStringAndSetInitstringOverridesIt()
         {
             TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
@@ -236,6 +268,17 @@ namespace NetReports.Tests
 
                 Assert.Equal(Path.Combine(m_dir, "out", "orders1.xlsx"), Generate(report));
                 Assert.Equal(saved, File.ReadAllBytes(first));
+            }
+        }
+
+        [Fact]
+        public void SecondGenerateOfATemplateWithoutExtensionPutsTheCounterAtTheEnd()
+        {
+            using (NetReport report = Open(OrdersTable, CopyTemplate("orders", workbook => { })))
+            {
+                Generate(report);
+
+                Assert.Equal(Path.Combine(m_dir, "out", "orders1"), Generate(report));
             }
         }
 
