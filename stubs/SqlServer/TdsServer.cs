@@ -69,9 +69,9 @@ namespace SqlServerStandIn
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is InvalidOperationException)
             {
-                // Dispose stopped the listener.
+                // Dispose stopped the listener, while it waited or before it began.
             }
         }
 
