@@ -81,9 +81,9 @@ namespace NetReports.Tests
             return list;
         }
 
-        private NetReport Open(string table = OrdersTable, string template = null)
+        private NetReport Open(string table = OrdersTable, string template = null, string templateType = "Excel")
         {
-            NetReport report = new NetReport(WriteReportsList(table, "Excel", template));
+            NetReport report = new NetReport(WriteReportsList(table, templateType, template));
             report.SetDefaultInitstring();
             report.SetReport("orders");
             return report;
@@ -151,10 +151,8 @@ namespace NetReports.Tests
         [Fact]
         public void GenerateOnTemplateThatIsNotExcelReturnsFalseAndCreatesNoFolder()
         {
-            using (NetReport report = new NetReport(WriteReportsList(OrdersTable, "Word")))
+            using (NetReport report = Open(templateType: "Word"))
             {
-                report.SetDefaultInitstring();
-                report.SetReport("orders");
                 string folder = Path.Combine(m_dir, "out");
                 Assert.False(report.Generate("excel", ref folder));
                 Assert.False(Directory.Exists(folder));
