@@ -89,7 +89,8 @@ namespace TALVETEC.ExcelReport
 
         public void Save(string filename)
         {
-            m_worksheetPart.Worksheet.Save(new System.IO.FileStream(filename, System.IO.FileMode.Create));
+            using (System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Create))
+                m_worksheetPart.Worksheet.Save(stream);
         }
 
         public void Save()
@@ -214,8 +215,9 @@ namespace TALVETEC.ExcelReport
                 Debug.Assert(cell.StyleIndex < cellFormatsChildren.Count);
                 CellFormat cellFormat = (CellFormat)cellFormatsChildren[(int)cell.StyleIndex.Value];
                 // Built-in number format 0 is General and 49 is Text. Any other format is treated
-                // as numeric or date, so the value is stored as a number.
-                if (cellFormat != null && cellFormat.NumberFormatId.Value != 0 && cellFormat.NumberFormatId.Value != 49)
+                // as numeric or date, so the value is stored as a number. A format without
+                // numFmtId is General.
+                if (cellFormat != null && cellFormat.NumberFormatId != null && cellFormat.NumberFormatId.Value != 0 && cellFormat.NumberFormatId.Value != 49)
                     return true;
             }
 
@@ -484,7 +486,7 @@ namespace TALVETEC.ExcelReport
             
             // The new cell goes before the first cell that sorts at or after it. An existing cell
             // with the same reference is returned as it is.
-            if (refCell_1 != null && string.Compare(refCell, refCell_1.CellReference.Value, true) <= 0)
+            if (refCell_1 != null && CMPData.CompareInRow(refCell, refCell_1.CellReference.Value) <= 0)
             {
                 if (string.Compare(refCell, refCell_1.CellReference.Value, true) == 0)
                     return refCell_1;
@@ -550,7 +552,7 @@ namespace TALVETEC.ExcelReport
             CMPData cmpData_1 = new CMPData(refCell);
             Cell refCell_1 = refRow.Elements<Cell>().FirstOrDefault(cmpData_1.CellMore);
             
-            if (refCell_1 != null && string.Compare(refCell, refCell_1.CellReference.Value, true) <= 0)
+            if (refCell_1 != null && CMPData.CompareInRow(refCell, refCell_1.CellReference.Value) <= 0)
             {
                 if (string.Compare(refCell, refCell_1.CellReference.Value, true) == 0)
                     refRow.ReplaceChild(newCell, refCell_1);
@@ -605,11 +607,11 @@ namespace TALVETEC.ExcelReport
             }
             public bool CellMore(Cell cell)
             {
-                return string.Compare(cell.CellReference.Value, value, true) >= 0;
+                return CompareInRow(cell.CellReference.Value, value) >= 0;
             }
             public bool CellLess(Cell cell)
             {
-                return string.Compare(cell.CellReference.Value, value, true) < 0;
+                return CompareInRow(cell.CellReference.Value, value) < 0;
             }
             public bool CellValue(Cell cell)
             {
@@ -622,6 +624,12 @@ namespace TALVETEC.ExcelReport
             public bool ScheetIndex(Sheet sheet)
             {
                 return (int)(uint)sheet.SheetId == index;
+            }
+            // References in one row share the row number, so the one with fewer column letters
+            // is further left, and references of one length sort as text ("Z5" before "AA5").
+            public static int CompareInRow(string a, string b)
+            {
+                return a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
             }
         }
     }

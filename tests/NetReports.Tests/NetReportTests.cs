@@ -214,6 +214,18 @@ namespace NetReports.Tests
         }
 
         [Fact]
+        public void InsertedRowKeepsItsCellsInColumnOrderPastColumnZ()
+        {
+            string template = CopyTemplate("wide.xlsx", workbook => workbook.WorksheetParts.First().Worksheet.Descendants<Row>().ElementAt(1).AppendChild(new Cell { CellReference = "AA2" }));
+            using (NetReport report = Open(OrdersTable, template))
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(Generate(report), false))
+            {
+                Row row = document.WorkbookPart.WorksheetParts.First().Worksheet.Descendants<Row>().First(r => r.RowIndex.Value == 3);
+                Assert.Equal(new[] { "A3", "B3", "C3", "D3", "AA3" }, row.Elements<Cell>().Select(c => c.CellReference.Value));
+            }
+        }
+
+        [Fact]
         public void GenerateTakesAChainEntryWithoutSheetIdForTheSheetBeforeIt()
         {
             // A spreadsheet program writes i only where the sheet changes.
