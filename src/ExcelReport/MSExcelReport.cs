@@ -66,7 +66,7 @@ namespace TALVETEC.ExcelReport
 
             m_stylesheet = stylesPart.Stylesheet;
         }
-        private void dispose_fionc()
+        private void DisposeMembers()
         {
             IDisposable id;
             id = m_stylesheet as IDisposable;
@@ -110,7 +110,7 @@ namespace TALVETEC.ExcelReport
             // Picks the sheet by its SheetId, not by its position in the workbook. First throws if
             // no sheet has that id.
             CMPData cmpData = new CMPData(idSheet);
-            Sheet theSheet = m_workbook.WorkbookPart.Workbook.Descendants<Sheet>().First(cmpData.ScheetIndex);
+            Sheet theSheet = m_workbook.WorkbookPart.Workbook.Descendants<Sheet>().First(cmpData.SheetIdEqual);
 
             DocumentFormat.OpenXml.Packaging.WorksheetPart wsPart
                 = (DocumentFormat.OpenXml.Packaging.WorksheetPart)m_workbook.WorkbookPart.GetPartById(theSheet.Id);
@@ -160,8 +160,8 @@ namespace TALVETEC.ExcelReport
 
             foreach (Row row in sheetData.Elements<Row>())
             {
-                CMPData cmpData_1 = new CMPData(text);
-                Cell refCell = row.Elements<Cell>().FirstOrDefault(cmpData_1.CellValue);
+                CMPData cmpText = new CMPData(text);
+                Cell refCell = row.Elements<Cell>().FirstOrDefault(cmpText.CellValue);
                 
                 if (refCell != null)
                     return refCell;
@@ -231,8 +231,8 @@ namespace TALVETEC.ExcelReport
             if (refRow == null)
                 return null;
 
-            CMPData cmpData_1 = new CMPData(columnName + rowIndex.ToString());
-            Cell refCell = refRow.Elements<Cell>().FirstOrDefault(cmpData_1.CellEqual);
+            CMPData cmpCell = new CMPData(columnName + rowIndex.ToString());
+            Cell refCell = refRow.Elements<Cell>().FirstOrDefault(cmpCell.CellEqual);
             
             return refCell;
         }
@@ -327,7 +327,7 @@ namespace TALVETEC.ExcelReport
                 foreach (Cell refCell in rowFrom.Elements<Cell>())
                 {
                     CellReference cellRefFrom = new CellReference(refCell.CellReference.Value);
-                    Cell copyCell = CreatCopyCell(cellRefFrom.AddRow(rowOffset).GetReference(), refCell, false);
+                    Cell copyCell = CreateCopyCell(cellRefFrom.AddRow(rowOffset).GetReference(), refCell, false);
                     AddCellInWorksheet(copyCell, sheetData);
 
                     CalculationChainPart calcPart = GetWorkbookPart().GetPartsOfType<CalculationChainPart>().FirstOrDefault();
@@ -404,7 +404,7 @@ namespace TALVETEC.ExcelReport
             if (refCell != null)
             {
                 CellReference cellRefFrom = new CellReference(refCell.CellReference.Value);
-                Cell copyCell = CreatCopyCell(cellRefFrom.AddRow(rowOffset).GetReference(), refCell, true);
+                Cell copyCell = CreateCopyCell(cellRefFrom.AddRow(rowOffset).GetReference(), refCell, true);
                 AddCellInWorksheet(copyCell, sheetData);
             }
         }
@@ -413,7 +413,7 @@ namespace TALVETEC.ExcelReport
             foreach (Cell refCell in rowFrom.Elements<Cell>())
             {
                 CellReference cellRefFrom = new CellReference(refCell.CellReference.Value);
-                Cell copyCell = CreatCopyCell(cellRefFrom.AddRow(rowOffset).GetReference(), refCell, true);
+                Cell copyCell = CreateCopyCell(cellRefFrom.AddRow(rowOffset).GetReference(), refCell, true);
                 AddCellInWorksheet(copyCell, sheetData);
             }
         }
@@ -423,7 +423,7 @@ namespace TALVETEC.ExcelReport
         /// and a shared-string type is dropped too, because without a value the index would point
         /// nowhere.
         /// </summary>
-        private Cell CreatCopyCell(string refCell, Cell cell, bool bClearValue)
+        private Cell CreateCopyCell(string refCell, Cell cell, bool bClearValue)
         {
             Debug.Assert(cell != null);
             
@@ -472,57 +472,57 @@ namespace TALVETEC.ExcelReport
             }
             else if ((uint)refRow.RowIndex != (uint)rowIndex)
             {
-                Row refRow_temp = refRow;
+                Row nextRow = refRow;
                 refRow = new Row();
                 refRow.RowIndex = (uint)rowIndex;
-                sheetData.InsertBefore(refRow, refRow_temp);
+                sheetData.InsertBefore(refRow, nextRow);
             }
 
             string refCell = columnName + rowIndex.ToString();
-            CMPData cmpData_1 = new CMPData(refCell);
-            Cell refCell_1 = refRow.Elements<Cell>().FirstOrDefault(cmpData_1.CellMore);
+            CMPData cmpCell = new CMPData(refCell);
+            Cell cell = refRow.Elements<Cell>().FirstOrDefault(cmpCell.CellMore);
 
-            Cell cellTemlate;
+            Cell cellTemplate;
             
             // The new cell goes before the first cell that sorts at or after it. An existing cell
             // with the same reference is returned as it is.
-            if (refCell_1 != null && CMPData.CompareInRow(refCell, refCell_1.CellReference.Value) <= 0)
+            if (cell != null && CMPData.CompareInRow(refCell, cell.CellReference.Value) <= 0)
             {
-                if (string.Compare(refCell, refCell_1.CellReference.Value, true) == 0)
-                    return refCell_1;
+                if (string.Compare(refCell, cell.CellReference.Value, true) == 0)
+                    return cell;
 
-                Cell nextCell = refCell_1;
-                refCell_1 = null;
+                Cell nextCell = cell;
+                cell = null;
                 // The cell in the same column one row up is used as a template. The new cell takes
                 // its style, without its value.
                 if (rowIndex > 0)
-                    refCell_1 = GetExistCell(columnName, rowIndex - 1, sheetData);
-                if(refCell_1 != null)
-                    cellTemlate = CreatCopyCell(refCell, refCell_1, true);
+                    cell = GetExistCell(columnName, rowIndex - 1, sheetData);
+                if(cell != null)
+                    cellTemplate = CreateCopyCell(refCell, cell, true);
                 else
                 {
-                    cellTemlate = new Cell();
-                    cellTemlate.CellReference = refCell;
+                    cellTemplate = new Cell();
+                    cellTemplate.CellReference = refCell;
                 }
-                refRow.InsertBefore(cellTemlate, nextCell);
-                refCell_1 = cellTemlate;
+                refRow.InsertBefore(cellTemplate, nextCell);
+                cell = cellTemplate;
             }
             else
             {
                 // If no later cell exists in the row, the new cell is appended at the end.
-                cellTemlate = null;
+                cellTemplate = null;
                 if (rowIndex > 0)
-                    cellTemlate = GetExistCell(columnName, rowIndex - 1, sheetData);
-                if (cellTemlate != null)
-                    refCell_1 = CreatCopyCell(refCell, cellTemlate, true);
+                    cellTemplate = GetExistCell(columnName, rowIndex - 1, sheetData);
+                if (cellTemplate != null)
+                    cell = CreateCopyCell(refCell, cellTemplate, true);
                 else
                 {
-                    refCell_1 = new Cell();
-                    refCell_1.CellReference = refCell;
+                    cell = new Cell();
+                    cell.CellReference = refCell;
                 }
-                refRow.AppendChild(refCell_1);
+                refRow.AppendChild(cell);
             }
-            return refCell_1;
+            return cell;
         }
 
         private void AddCellInWorksheet(Cell newCell, SheetData sheetData)
@@ -542,22 +542,22 @@ namespace TALVETEC.ExcelReport
             }
             else if ((uint)refRow.RowIndex != (uint)refNewCell.GetRow())
             {
-                Row refRow_temp = refRow;
+                Row nextRow = refRow;
                 refRow = new Row();
                 refRow.RowIndex = (uint)refNewCell.GetRow();
-                sheetData.InsertBefore(refRow, refRow_temp);
+                sheetData.InsertBefore(refRow, nextRow);
             }
 
             string refCell = refNewCell.GetReference();
-            CMPData cmpData_1 = new CMPData(refCell);
-            Cell refCell_1 = refRow.Elements<Cell>().FirstOrDefault(cmpData_1.CellMore);
+            CMPData cmpCell = new CMPData(refCell);
+            Cell cell = refRow.Elements<Cell>().FirstOrDefault(cmpCell.CellMore);
             
-            if (refCell_1 != null && CMPData.CompareInRow(refCell, refCell_1.CellReference.Value) <= 0)
+            if (cell != null && CMPData.CompareInRow(refCell, cell.CellReference.Value) <= 0)
             {
-                if (string.Compare(refCell, refCell_1.CellReference.Value, true) == 0)
-                    refRow.ReplaceChild(newCell, refCell_1);
+                if (string.Compare(refCell, cell.CellReference.Value, true) == 0)
+                    refRow.ReplaceChild(newCell, cell);
                 else
-                    refRow.InsertBefore(newCell, refCell_1);
+                    refRow.InsertBefore(newCell, cell);
             }
             else
             {
@@ -568,7 +568,7 @@ namespace TALVETEC.ExcelReport
         protected virtual void Dispose(bool b)
         {
             if (b)
-                dispose_fionc();
+                DisposeMembers();
         }
         public void Dispose()
         {
@@ -621,7 +621,7 @@ namespace TALVETEC.ExcelReport
             {
                 return cell.DataType != null && cell.DataType.Value == CellValues.SharedString && cell.CellValue != null && cell.CellValue.Text == value;
             }
-            public bool ScheetIndex(Sheet sheet)
+            public bool SheetIdEqual(Sheet sheet)
             {
                 return (int)(uint)sheet.SheetId == index;
             }
