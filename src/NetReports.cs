@@ -77,8 +77,7 @@ namespace netreports{
 				System.IO.Directory.CreateDirectory(outFilename);
 			}
 			outFilename = System.IO.Path.Combine(outFilename, fileInfo.Name);
-			string templateTable = tmplInfo.GetLocation();
-			using (ExcelReport.MSExcelReport excelReport = new ExcelReport.MSExcelReport(templateTable, ref outFilename))
+			using (ExcelReport.MSExcelReport excelReport = new ExcelReport.MSExcelReport(tmplInfo.GetLocation(), ref outFilename))
 			{
 				int tableCount = this.m_report.op_MemberSelection().GetCountTables();
 				using (SqlConnection cn = new SqlConnection(m_initstring))
@@ -181,8 +180,7 @@ namespace netreports{
 																	// Dates are written as OLE Automation serial
 																	// numbers, the number format Excel uses for dates.
 																	// The time of day becomes the fraction.
-																	double dval2 = dateTime.ToOADate();
-																	text = dval2.ToString();
+																	text = dateTime.ToOADate().ToString();
 																}
 																else
 																{
@@ -460,7 +458,7 @@ namespace Reporting.SafeHandles
 		{
 			if (b)
 			{
-				IDisposable disposable = (object)this.m_handle as IDisposable;
+				IDisposable disposable = this.m_handle as IDisposable;
 				if (disposable != null)
 				{
 					disposable.Dispose();
@@ -493,7 +491,7 @@ namespace Reporting.SafeHandles
 		{
 			if (b)
 			{
-				IDisposable disposable = (object)this.m_handle as IDisposable;
+				IDisposable disposable = this.m_handle as IDisposable;
 				if (disposable != null)
 				{
 					disposable.Dispose();

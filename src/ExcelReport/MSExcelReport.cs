@@ -57,12 +57,9 @@ namespace TALVETEC.ExcelReport
             // The caller gets back the name that was actually written.
             outFilename = outFilenameCur;
 
-            SpreadsheetDocument xlReportTemplate
-                = SpreadsheetDocument.Open(outFilenameCur, true);
+            m_workbook = SpreadsheetDocument.Open(outFilenameCur, true);
 
-            m_workbook = xlReportTemplate;
-
-            WorkbookStylesPart stylesPart = xlReportTemplate.WorkbookPart.WorkbookStylesPart;
+            WorkbookStylesPart stylesPart = m_workbook.WorkbookPart.WorkbookStylesPart;
 
             m_stylesheet = stylesPart.Stylesheet;
         }
@@ -261,14 +258,13 @@ namespace TALVETEC.ExcelReport
                 }
                 
                 CMPData cmpData = new CMPData(columnName + rowFrom.RowIndex.ToString());
-                Cell refCell = (Cell)(rowFrom.Elements<Cell>().FirstOrDefault(cmpData.CellEqual));
+                Cell refCell = rowFrom.Elements<Cell>().FirstOrDefault(cmpData.CellEqual);
 
                 if (refCell != null)
                 {
                     CellReference cellRefFrom = new CellReference(refCell.CellReference.Value);
                     string cellRefTo = cellRefFrom.AddRow(rowOffset).GetReference();
                     
-                    Debug.Assert(true);
                     Cell copyCell = (Cell)refCell.Clone();
                     copyCell.CellReference = cellRefTo;
                     AddCellInWorksheet(copyCell, sheetData);
