@@ -43,10 +43,10 @@ namespace netreports{
 			m_reportName = reportName;
 			TALVETEC.xmlreport_wrapper.ReportInfo rtInfo = null;
 			this.m_reportsList.GetReportInfo(ref rtInfo, reportName);
-			string template_path = rtInfo.GetLocation();
+			string reportPath = rtInfo.GetLocation();
 			// The temporary handle gives its Report to m_report, which disposes the Report it held
 			// before. The temporary is empty when the using block disposes it.
-			using (AutoHandle report = new AutoHandle(new TALVETEC.xmlreport_wrapper.Report(template_path)))
+			using (AutoHandle report = new AutoHandle(new TALVETEC.xmlreport_wrapper.Report(reportPath)))
 			{
 				m_report.op_Assign(report);
 			}
@@ -142,10 +142,10 @@ namespace netreports{
 												ExcelReport.CellReference lastRow = new ExcelReport.CellReference();
 												do
 												{
-													// btmp is reset to bInsertMove for each row, so
+													// bMovePending is reset to bInsertMove for each row, so
 													// MoveCellFromRow runs at most once per row, on the
 													// first written field after the first row.
-													bool btmp = bInsertMove;
+													bool bMovePending = bInsertMove;
 													for (int i = 0; i < fieldsCount; i = i + 1)
 													{
 														// Each mapped field starts on its marker row and
@@ -156,10 +156,10 @@ namespace netreports{
 														{
 															if (bFirstRow == false)
 															{
-																if (btmp == true)
+																if (bMovePending == true)
 																{
 																	excelReport.MoveCellFromRow(listField[i].Cell.GetRow(), 1, sheetData.GetSheetData());
-																	btmp = false;
+																	bMovePending = false;
 																}
 															}
 															else
