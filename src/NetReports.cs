@@ -237,9 +237,9 @@ namespace netreports{
 			m_report.reset(null);
 		}
 
-		protected virtual void Dispose (bool b)
+		protected virtual void Dispose (bool disposing)
 		{
-			if (b)
+			if (disposing)
 			{
 				this.m_report.Dispose();
 			}
@@ -352,9 +352,9 @@ namespace Reporting.SafeHandles
 			return handle;
 		}
 		
-		protected virtual void Dispose (bool b)
+		protected virtual void Dispose (bool disposing)
 		{
-			if (b)
+			if (disposing)
 			{
 				TALVETEC.xmlreport_wrapper.Report handle = this.m_handle;
 				if (handle != null)
@@ -392,9 +392,9 @@ namespace Reporting.SafeHandles
 			}
 		}
 
-		protected virtual void Dispose (bool b)
+		protected virtual void Dispose (bool disposing)
 		{
-			if (b)
+			if (disposing)
 			{
 				this.m_handle = null;
 			}
@@ -421,9 +421,9 @@ namespace Reporting.SafeHandles
 			return this.m_handle;
 		}
 		
-		protected virtual void Dispose (bool b)
+		protected virtual void Dispose (bool disposing)
 		{
-			if (b)
+			if (disposing)
 			{
 				SqlDataReader handle = this.m_handle;
 				if (handle != null)
@@ -454,9 +454,9 @@ namespace Reporting.SafeHandles
 			return this.m_handle;
 		}
 		
-		protected virtual void Dispose (bool b)
+		protected virtual void Dispose (bool disposing)
 		{
-			if (b)
+			if (disposing)
 			{
 				IDisposable disposable = this.m_handle as IDisposable;
 				if (disposable != null)
@@ -487,9 +487,9 @@ namespace Reporting.SafeHandles
 			return this.m_handle;
 		}
 		
-		protected virtual void Dispose (bool b)
+		protected virtual void Dispose (bool disposing)
 		{
-			if (b)
+			if (disposing)
 			{
 				IDisposable disposable = this.m_handle as IDisposable;
 				if (disposable != null)

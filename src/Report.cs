@@ -91,10 +91,10 @@ namespace xmlreport_wrapper
 			return m_pINode.Attributes["SQL"].Value;
 		}
 		
-		public void GetFieldsList (ref FieldsList b)
+		public void GetFieldsList (ref FieldsList fieldsList)
 		{
 			// Only element children are fields: comments and text are skipped.
-			b = new FieldsList(m_pINode.SelectNodes("*"), "label");
+			fieldsList = new FieldsList(m_pINode.SelectNodes("*"), "label");
 		}
 		
 		private XmlNode m_pINode;
@@ -116,12 +116,12 @@ namespace xmlreport_wrapper
 		}
 		
 		
-		public void GetTable (ref Table b, int iTable)
+		public void GetTable (ref Table table, int iTable)
 		{
-			b = new Table(this.m_pINodeTableList.Item(iTable));
+			table = new Table(this.m_pINodeTableList.Item(iTable));
 		}
 		
-		public void GetTable (ref Table b, string nameTable)
+		public void GetTable (ref Table table, string nameTable)
 		{
 			XmlNode pNameTable = null;
 			// Lookup by name only sees "table" elements directly under the report root. This can
@@ -137,7 +137,7 @@ namespace xmlreport_wrapper
 			}
 			if (pNameTable == null)
 				throw new System.Exception("Error receiving table");
-			b = new Table(pNameTable);
+			table = new Table(pNameTable);
 		}
 		
 		public int GetCountTables ()
@@ -150,7 +150,7 @@ namespace xmlreport_wrapper
 			System.GC.SuppressFinalize(this);
 		}
 		
-		protected virtual void Dispose(bool b)
+		protected virtual void Dispose(bool disposing)
 		{
 		}
 		

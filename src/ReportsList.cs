@@ -40,7 +40,7 @@ namespace xmlreport_wrapper
 		}
 		
 		/// <param name="nameTemplate"> Введите идентификатор шаблона, данные которого хотите получить. </param>
-		public void GetTemplate (ref Template b, string nameTemplate)
+		public void GetTemplate (ref Template template, string nameTemplate)
 		{
 			XmlNode pNameData = null;
 			foreach (XmlNode node in this.m_pINode.SelectNodes("template"))
@@ -56,7 +56,7 @@ namespace xmlreport_wrapper
 			}
 			if (pNameData == null)
 				throw new System.Exception("Error receiving template");
-			b = new Template(pNameData);
+			template = new Template(pNameData);
 		}
 	
 		private XmlNode m_pINode;
@@ -100,7 +100,7 @@ namespace xmlreport_wrapper
 		///  Получить описание отчета. 
 		/// </summary>
 		/// <param name="nameReport"> Укажите идентификатор отчета, информацию по которому необходимо получить. </param>
-		public void GetReportInfo (ref ReportInfo b, string nameReport)
+		public void GetReportInfo (ref ReportInfo reportInfo, string nameReport)
 		{
 			XmlNode pINode = null;
 			foreach (XmlNode node in this.m_XMLDoc.SelectNodes("/reports/report"))
@@ -116,7 +116,7 @@ namespace xmlreport_wrapper
 			}
 			if (pINode == null)
 				throw new System.Exception("Error receiving report");
-			b = new ReportInfo(pINode);
+			reportInfo = new ReportInfo(pINode);
 		}
 		
 		private readonly XmlDocument m_XMLDoc;

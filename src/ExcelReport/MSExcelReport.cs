@@ -561,9 +561,9 @@ namespace TALVETEC.ExcelReport
             }
         }
 
-        protected virtual void Dispose(bool b)
+        protected virtual void Dispose(bool disposing)
         {
-            if (b)
+            if (disposing)
                 DisposeMembers();
         }
         public void Dispose()
