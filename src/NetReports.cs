@@ -191,14 +191,14 @@ namespace netreports{
 															{
 																text = sqlReader.op_MemberSelection().GetValue(listField[i].Number).ToString();
 															}
-															excelReport.SetValueInCell(text, listField[i].Cell.GetColl(), listField[i].Cell.GetRow(), sheetData.GetSheetData());
+															excelReport.SetValueInCell(text, listField[i].Cell.GetColumn(), listField[i].Cell.GetRow(), sheetData.GetSheetData());
 														}
 														else if (bFirstRow == true && listField[i] != null)
 														{
 															// A null on the first record clears the marker text
 															// so it does not stay in the saved file. Nulls on
 															// later rows leave the cell as it is.
-															excelReport.SetValueInCell("", listField[i].Cell.GetColl(), listField[i].Cell.GetRow(), sheetData.GetSheetData());
+															excelReport.SetValueInCell("", listField[i].Cell.GetColumn(), listField[i].Cell.GetRow(), sheetData.GetSheetData());
 														}
 														if (listField[i] != null)
 														{

@@ -5,7 +5,7 @@ namespace TALVETEC.ExcelReport
     /// </summary>
     public class CellReference
     {
-        private string m_coll;
+        private string m_column;
         private int m_row;
 
         public CellReference()
@@ -19,24 +19,24 @@ namespace TALVETEC.ExcelReport
             int iDigit = 0;
             while (iDigit < reference.Length && char.IsLetter(reference[iDigit]))
                 iDigit = iDigit + 1;
-            m_coll = reference.Substring(0, iDigit);
+            m_column = reference.Substring(0, iDigit);
             m_row = int.Parse(reference.Substring(iDigit));
         }
 
         public CellReference(string column, int row)
         {
-            m_coll = column;
+            m_column = column;
             m_row = row;
         }
 
         public CellReference(CellReference other)
-            : this(other.m_coll, other.m_row)
+            : this(other.m_column, other.m_row)
         {
         }
 
-        public string GetColl()
+        public string GetColumn()
         {
-            return m_coll;
+            return m_column;
         }
 
         public int GetRow()
@@ -46,7 +46,7 @@ namespace TALVETEC.ExcelReport
 
         public string GetReference()
         {
-            return m_coll + m_row.ToString();
+            return m_column + m_row.ToString();
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace TALVETEC.ExcelReport
 
         public CellReference op_Assign(CellReference other)
         {
-            m_coll = other.m_coll;
+            m_column = other.m_column;
             m_row = other.m_row;
             return this;
         }

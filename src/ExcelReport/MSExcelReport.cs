@@ -371,13 +371,13 @@ namespace TALVETEC.ExcelReport
                         if (calcCell.SheetId != null)
                             sheetId = calcCell.SheetId.Value;
                         CellReference refCell = new CellReference(calcCell.CellReference.Value);
-                        Cell cell = GetExistCell(refCell.GetColl(), refCell.GetRow(), GetSheetData(sheetId));
+                        Cell cell = GetExistCell(refCell.GetColumn(), refCell.GetRow(), GetSheetData(sheetId));
                         if (cell != null && cell.CellFormula != null && cell.CellFormula.Text == label)
                         {
                             // Example: a total cell at C10 with firstRow 5 gets the range C5:C9.
                             // The row below the data holds the total, so the range stops one row
                             // above it.
-                            string range = new CellReference(refCell.GetColl(), firstRow).GetReference()
+                            string range = new CellReference(refCell.GetColumn(), firstRow).GetReference()
                                          + ":" + refCell.AddRow(-1).GetReference(); // -1 т.к. этот столбец итог.
                             cell.CellFormula.Text = "SUM(" + range + ")";
                             // The cached result is dropped so the old value computed from the
